@@ -5,111 +5,79 @@ using System.Security;
 
 internal partial class Module
 {
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void delete(void* p0);   
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public unsafe static partial void delete(void* p0);   
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void* malloc(uint p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void* malloc(uint p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern uint WaitForSingleObject(void* p0, uint p1);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial uint WaitForSingleObject(void* p0, uint p1);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern ushort* bwg(ATL.h* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial ushort* bwg(ATL.h* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void free(void* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void free(void* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void SysFreeString(ushort* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void SysFreeString(ushort* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void VariantInit(tagVARIANT* p0);
+    unsafe public static partial void VariantInit(tagVARIANT* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern int VariantClear(tagVARIANT* p0);
+    unsafe public static partial int VariantClear(tagVARIANT* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern int bxi(ATL.h* p0);
+    unsafe public static partial int bxi(ATL.h* p0);
     
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern ushort* CharNextW(ushort* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial ushort* CharNextW(ushort* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void LeaveCriticalSection(_RTL_CRITICAL_SECTION* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void LeaveCriticalSection(_RTL_CRITICAL_SECTION* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern int InterlockedIncrement(int* p0);
+    unsafe public static partial int InterlockedIncrement(int* p0);
     
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern int InterlockedDecrement(int* p0);
+    unsafe public static partial int InterlockedDecrement(int* p0);
     
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void ccn(CPtrArray* p0, int p1, int p2);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void ccn(CPtrArray* p0, int p1, int p2);
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void AfxThrowInvalidArgException();
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public unsafe static partial void AfxThrowInvalidArgException();
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void cco(CPtrArray* p0, int p1, void* p2);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void cco(CPtrArray* p0, int p1, void* p2);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern uint SysStringByteLen(ushort* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial uint SysStringByteLen(ushort* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern ushort* SysAllocStringByteLen(sbyte* p0, uint p1);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial ushort* SysAllocStringByteLen(sbyte* p0, uint p1);
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void _com_issue_error(int p0);
+    public unsafe static partial void _com_issue_error(int p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void cdw(CPtrArray* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void cdw(CPtrArray* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void cer(CArchive* p0, void* p1, uint p2);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void cer(CArchive* p0, void* p1, uint p2);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void AfxWriteStringLength(CArchive* p0, uint p1, int p2);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void AfxWriteStringLength(CArchive* p0, uint p1, int p2);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void cmf(CByteArray* p0, int p1, byte p2);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void cmf(CByteArray* p0, int p1, byte p2);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void cmg(CUIntArray* p0, int p1, uint p2);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void cmg(CUIntArray* p0, int p1, uint p2);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void cmj(COleDispatchDriver* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void cmj(COleDispatchDriver* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern COleDispatchDriver* cmk(COleDispatchDriver* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial COleDispatchDriver* cmk(COleDispatchDriver* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void  cnd(CWinApp* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial void  cnd(CWinApp* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern int cnf(CWinApp* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial int cnf(CWinApp* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern uint GetSystemDefaultLCID();
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial uint GetSystemDefaultLCID();
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern int ReleaseMutex(void* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial int ReleaseMutex(void* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern int CloseHandle(void* p0);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    unsafe public static partial int CloseHandle(void* p0);
     [SuppressUnmanagedCodeSecurity]
-    unsafe public static extern void GdipFree(void* p0);
+    unsafe public static partial void GdipFree(void* p0);
     
     
     // Inline Function
