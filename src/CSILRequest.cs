@@ -6,6 +6,17 @@ class  CSILRequest
     private string m_pstrNamespaceURI;
     private XmlNode m_pRequestNode, m_pEngineNode, m_pCommandNode, m_pParametersNode;
 
+    public CSILRequest(string pstrNamespaceURI)
+    {
+        m_pXmlDoc = new XmlDocument();
+        m_pstrNamespaceURI = pstrNamespaceURI;
+
+        m_pRequestNode = m_pXmlDoc.AppendChild(CreateNode("Request"));
+        m_pEngineNode = m_pRequestNode.AppendChild(CreateNode("Engine"));
+        m_pCommandNode = m_pRequestNode.AppendChild(CreateNode("Command"));
+        m_pParametersNode = m_pRequestNode.AppendChild(CreateNode("Parameters"));
+    }
+
     public string Command
     {
         set

@@ -11,6 +11,11 @@ class CSILResponse
         m_pXmlDoc = new XmlDocument();
     }
 
+    public void LoadXml(string pstrXml)
+    {
+        m_pXmlDoc.LoadXml(pstrXml);
+    }
+
     public XmlNodeList GetNodes(string pstrTagName)
     {
         return m_pXmlDoc.GetElementsByTagName(pstrTagName);
