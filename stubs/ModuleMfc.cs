@@ -167,10 +167,13 @@ internal partial class Module
     }
 
     /// <summary>
-    /// What a class factory checks before it makes an object: E_POINTER for a null ppv, and
-    /// CLASS_E_NOAGGREGATION when an outer object asks for another interface than IUnknown.
+    /// A class factory's CreateInstance: E_POINTER for a null ppv, CLASS_E_NOAGGREGATION when an
+    /// outer object asks for another interface than IUnknown, else S_OK and a new TObject in *ppv
+    /// with one reference, added through its TRoot view.
     /// </summary>
-    private static unsafe int CheckCreate(void* pUnkOuter, _GUID* riid, void** ppv)
+    private static unsafe int CreateObject<TObject, TRoot>(void* pUnkOuter, _GUID* riid, void** ppv, delegate*<TRoot*, uint> pfnAddRef)
+        where TObject : unmanaged
+        where TRoot : unmanaged
     {
         if (ppv == null)
         {
@@ -182,44 +185,30 @@ internal partial class Module
             return -2147221232;    // CLASS_E_NOAGGREGATION
         }
 
+        void* p = NativeMemory.AllocZeroed((nuint)sizeof(TObject));
+        pfnAddRef((TRoot*)p);
+        *ppv = p;
+
         return 0;
     }
 
     public static unsafe int bqj(int pv, _GUID* riid, void** ppv)
     {
-        return bqk(null, riid, ppv);
+        return CreateObject<CEmaObjects, ATL.hd>(null, riid, ppv, &brp);
     }
 
     public static unsafe int bqk(void* pUnkOuter, _GUID* riid, void** ppv)
     {
-        int hr = CheckCreate(pUnkOuter, riid, ppv);
-
-        if (hr == 0)
-        {
-            CEmaObjects* p = (CEmaObjects*)NativeMemory.AllocZeroed((nuint)sizeof(CEmaObjects));
-            brp((ATL.hd*)p);
-            *ppv = p;
-        }
-
-        return hr;
+        return CreateObject<CEmaObjects, ATL.hd>(pUnkOuter, riid, ppv, &brp);
     }
 
     public static unsafe int brj(int pv, _GUID* riid, void** ppv)
     {
-        return brk(null, riid, ppv);
+        return CreateObject<CEmaPageProperties, ATL.he>(null, riid, ppv, &bru);
     }
 
     public static unsafe int brk(void* pUnkOuter, _GUID* riid, void** ppv)
     {
-        int hr = CheckCreate(pUnkOuter, riid, ppv);
-
-        if (hr == 0)
-        {
-            CEmaPageProperties* p = (CEmaPageProperties*)NativeMemory.AllocZeroed((nuint)sizeof(CEmaPageProperties));
-            bru((ATL.he*)p);
-            *ppv = p;
-        }
-
-        return hr;
+        return CreateObject<CEmaPageProperties, ATL.he>(pUnkOuter, riid, ppv, &bru);
     }
 }
