@@ -565,10 +565,11 @@ internal partial class Module
     
     /// <summary>
     /// Blocks without a timeout on the shared mutex. Ownership is recorded only on WAIT_OBJECT_0,
-    /// so an abandoned or failed wait leaves the first field untouched and bur will not release.
+    /// so an abandoned or failed wait leaves the first field at zero and bur will not release.
     /// </summary>
     public static unsafe CSyncManger* buq(CSyncManger* p)   
     {
+        *((int*)p) = 0;  // Not own yet
         if (!(auv == null))
         { 
             if (WaitForSingleObject(auv, 0xFFFFFFFFu/*INFINITE*/) == 0/*WAIT_OBJECT_0*/)

@@ -393,6 +393,7 @@ public unsafe class ModuleTests
 
         Module.but();
         Assert.Equal(0xFFFFFFFFu, Module.WaitForSingleObject(Module.auv, 0));    // WAIT_FAILED
+        late.m_bOwn = 1;    // stale memory
         Module.buq(&late);
         Assert.Equal(0, late.m_bOwn);
     }
