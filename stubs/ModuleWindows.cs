@@ -14,7 +14,7 @@ internal partial class Module
 
     public unsafe static partial void delete(void* p0)
     {
-        NativeMemory.Free(p0);
+        free(p0);
     }
 
     unsafe public static partial void* malloc(uint p0)
@@ -36,7 +36,7 @@ internal partial class Module
 
     unsafe public static partial void GdipFree(void* p0)
     {
-        NativeMemory.Free(p0);
+        free(p0);
     }
 
     // A BSTR keeps its byte length in the 4 bytes before its characters, and two zero bytes after them.
